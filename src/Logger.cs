@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 
 namespace Google.Play.Games.Logging
 {
@@ -24,6 +25,7 @@ namespace Google.Play.Games.Logging
         /// <summary>
         /// Creates a logger named after the type whose static field initializer calls this.
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Logger ForEnclosingType()
         {
             return new Logger(new StackFrame(1).GetMethod().DeclaringType.Name);

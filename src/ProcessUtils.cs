@@ -28,7 +28,7 @@ namespace Google.Hpe.Utils
                 var error = process.StandardError.ReadToEndAsync();
                 var output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                _log.Info($"{fileName} exited with {process.ExitCode}", $"{output.Trim()}", $"{error.Result.Trim()}");
+                _log.Info($"{fileName} exited with {process.ExitCode}: {(output + error.Result).Trim()}");
                 return process.ExitCode;
             }
         }

@@ -30,7 +30,7 @@ namespace Microsoft.Dism
     {
         public string FeatureName { get; set; }
         public DismPackageFeatureState State { get; set; }
-        public string Parent { get; set; }
+        internal string Parent { get; set; }
     }
 
     public class DismFeatureInfo

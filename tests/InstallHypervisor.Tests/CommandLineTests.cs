@@ -4,7 +4,7 @@ using Xunit;
 namespace InstallHypervisor.Tests
 {
     /// <summary>
-    /// Jobs 1 and 8: usage and argument errors, and where the output goes.
+    /// Usage and argument errors, and where the output goes.
     /// </summary>
     public class CommandLineTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace InstallHypervisor.Tests
 {
     /// <summary>
-    /// Jobs 2 and 3: installing and uninstalling the GHAXM driver, and the rules of GhaxmInstaller.
+    /// Installing and uninstalling the GHAXM driver, and the rules of GhaxmInstaller.
     /// </summary>
     public class GhaxmTests
     {

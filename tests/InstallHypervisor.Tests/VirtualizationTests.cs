@@ -5,7 +5,7 @@ using Xunit;
 namespace InstallHypervisor.Tests
 {
     /// <summary>
-    /// Jobs 6 and 7: turning on virtualization from the database or through the OEM database, and
+    /// Turning on virtualization from the database or through the OEM database, and
     /// the rules of VirtualizationEnabler.
     /// </summary>
     public class VirtualizationTests

@@ -6,7 +6,7 @@ using Xunit;
 namespace InstallHypervisor.Tests
 {
     /// <summary>
-    /// Jobs 4 and 5: enabling the Windows Hypervisor Platform, and how DISM's states are read.
+    /// Enabling the Windows Hypervisor Platform, and how DISM's states are read.
     /// </summary>
     public class WhpxTests
     {

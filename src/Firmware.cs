@@ -157,7 +157,7 @@ namespace InstallHypervisor
                 return false;
             }
 
-            IntPtr tkpNewButIsReallyOld = IntPtr.Zero;
+            IntPtr newState = IntPtr.Zero;
             try
             {
                 TOKEN_PRIVILEGES tp = new TOKEN_PRIVILEGES();
@@ -168,22 +168,22 @@ namespace InstallHypervisor
                     enablePrivilege ? SePrivilegeEnabled : 0 };
                 // 256 bytes is more than the 12 the structure uses. The same 256 is passed below
                 // as the buffer length.
-                tkpNewButIsReallyOld = Marshal.AllocHGlobal(256);
-                Marshal.StructureToPtr(tp, tkpNewButIsReallyOld, true);
+                newState = Marshal.AllocHGlobal(256);
+                Marshal.StructureToPtr(tp, newState, true);
 
-                int lastError = 0;
+                int returnLength = 0;
                 // AdjustTokenPrivileges can return nonzero without assigning the privilege. The
                 // extra last-error check of 0 is what confirms it took effect.
-                return Kernel32NativeMethods.Instance.AdjustTokenPrivileges(hToken, 0, tkpNewButIsReallyOld,
-                           256, IntPtr.Zero, ref lastError) != 0
+                return Kernel32NativeMethods.Instance.AdjustTokenPrivileges(hToken, 0, newState,
+                           256, IntPtr.Zero, ref returnLength) != 0
                     && Marshal.GetLastWin32Error() == 0;
             }
             finally
             {
                 // Runs on every path out of the try, so the buffer and token handle are always
                 // released.
-                if (tkpNewButIsReallyOld != IntPtr.Zero)
-                    Marshal.FreeHGlobal(tkpNewButIsReallyOld);
+                if (newState != IntPtr.Zero)
+                    Marshal.FreeHGlobal(newState);
                 if (hToken != IntPtr.Zero)
                     Kernel32NativeMethods.Instance.CloseHandle(hToken);
             }
